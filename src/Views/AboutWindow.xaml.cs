@@ -20,7 +20,7 @@ public partial class AboutWindow : Window
         InitializeComponent();
         _main = main;
         VersionText.Text = $"Version {ProductInfo.VersionText} (built {ProductInfo.BuildDate:d MMMM yyyy})";
-        CopyrightText.Text = $"© {DateTime.Now.Year} Welbevio Selnebex. All rights reserved.";
+        CopyrightText.Text = $"© {DateTime.Now.Year} {ProductInfo.Company}. All rights reserved.";
         LicenseText.Text = main.License.Status.Detail;
         // Lists both storage locations so users can find their data; the update sentence appears
         // only when an update check is configured.
