@@ -88,8 +88,8 @@ public partial class LicenseWindow : Window
     }
 
     private void Buy_Click(object sender, RoutedEventArgs e)
-        => MainViewModel.OpenUrl("https://tools.example/api-client/buy");
+        => MainViewModel.OpenUrl(ProductInfo.PurchaseUrl);
 
     private void LostKey_Click(object sender, RoutedEventArgs e)
-        => MainViewModel.OpenUrl("https://tools.example/api-client/lost-key/");
+        => MainViewModel.OpenUrl(ProductInfo.LostKeyUrl);
 }
