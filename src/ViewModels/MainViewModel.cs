@@ -361,7 +361,7 @@ public partial class MainViewModel : ObservableObject
                 break;
 
             case "Run" when node is FolderNode folder:
-                new RunnerWindow(new RunnerViewModel(this, folder)) { Owner = Application.Current?.MainWindow }.Show();
+                new RunnerWindow(new RunnerViewModel(this, folder)).Show();
                 break;
         }
     }
