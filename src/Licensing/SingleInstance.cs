@@ -58,9 +58,11 @@ public sealed class SingleInstance : IDisposable
     public void Listen(Action<string> onMessage)
     {
         var ct = _stop.Token;
+        // The first pipe exists before this returns, so a copy started right after can reach it
+        // even while the thread pool is slow to run the loop.
+        var next = NewServer();
         Task.Run(async () =>
         {
-            var next = NewServer();
             try
             {
                 while (true)

@@ -98,6 +98,33 @@ public sealed class WorkspaceTests : IDisposable
     }
 
     [Fact]
+    public void Body_rows_deleted_in_the_editor_stay_deleted_after_a_save()
+    {
+        var c = new CollectionModel { Name = "Forms" };
+        var r = new RequestNode { Name = "Login", Data = new RequestData { Method = "POST", Url = "http://127.0.0.1/login" } };
+        r.Data.Body = new BodyData { Mode = BodyData.UrlEncodedMode, UrlEncoded = { new("user", "ann") } };
+        c.Add(r);
+        _store.SaveCollection(c);
+        var loaded = Assert.Single(_store.LoadCollections(_errors));
+        ((RequestNode)loaded.Children[0]).Data.Body.UrlEncoded.Clear();
+
+        _store.SaveCollection(loaded);
+
+        Assert.Empty(((RequestNode)Assert.Single(_store.LoadCollections(_errors)).Children[0]).Data.Body.UrlEncoded);
+    }
+
+    [Fact]
+    public void An_environment_value_keeps_its_type_through_a_save()
+    {
+        var env = PostmanFormat.ReadEnvironment("""{ "name": "Prod", "values": [ { "key": "pw", "value": "x", "type": "secret", "enabled": true } ] }""");
+        env.Variables.Set("pw", "y");
+
+        var value = JsonNode.Parse(PostmanFormat.WriteEnvironment(env))!["values"]![0]!;
+
+        Assert.Equal(("y", "secret"), (value["value"]!.GetValue<string>(), value["type"]!.GetValue<string>()));
+    }
+
+    [Fact]
     public void A_file_that_is_not_a_collection_is_reported_and_the_rest_still_load()
     {
         _store.SaveCollection(new CollectionModel { Name = "Good" });
