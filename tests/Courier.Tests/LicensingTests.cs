@@ -12,14 +12,11 @@ namespace Courier.Tests;
 /// <summary>A data folder of its own for each test, removed afterwards.</summary>
 public abstract class TempFolderTest : IDisposable
 {
-    protected readonly string Dir = Path.Combine(Path.GetTempPath(), "sytazo-test-" + Guid.NewGuid().ToString("N"));
+    private readonly TempDir _dir = new();
 
-    protected TempFolderTest() => Directory.CreateDirectory(Dir);
+    protected string Dir => _dir.Path;
 
-    public void Dispose()
-    {
-        if (Directory.Exists(Dir)) Directory.Delete(Dir, true);
-    }
+    public void Dispose() => _dir.Dispose();
 }
 
 public class LicenseManagerTests : TempFolderTest
