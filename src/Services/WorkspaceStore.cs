@@ -201,7 +201,8 @@ public sealed class WorkspaceStore
 
     // --- helpers ---
 
-    private static string UniquePath(string dir, string name, string extension)
+    /// <summary>A display name made safe to use as a file name, also for exported files.</summary>
+    public static string SafeFileName(string name)
     {
         char[] invalid = Path.GetInvalidFileNameChars();
         // Invalid file name characters become underscores, e.g. "a/b:c" gives "a_b_c" on Windows.
@@ -210,6 +211,12 @@ public sealed class WorkspaceStore
         if (safe.Length == 0) safe = "untitled";
         // The name is cut to 80 characters before the extension and any " (n)" suffix are added.
         if (safe.Length > 80) safe = safe[..80];
+        return safe;
+    }
+
+    private static string UniquePath(string dir, string name, string extension)
+    {
+        string safe = SafeFileName(name);
         string path = Path.Combine(dir, safe + extension);
         int n = 2;
         // Duplicates get " (2)", " (3)" and so on, e.g. "Api (2).postman_collection.json".

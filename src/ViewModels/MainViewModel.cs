@@ -480,13 +480,8 @@ public partial class MainViewModel : ObservableObject
 
     public void SaveEnvironment(EnvironmentModel env) => TryWrite(() => Store.SaveEnvironment(env));
 
-    /// <summary>A display name made safe to use as a file name.</summary>
-    public static string MakeFileName(string name)
-    {
-        var invalid = Path.GetInvalidFileNameChars();
-        var safe = new string(name.Select(ch => invalid.Contains(ch) ? '_' : ch).ToArray()).Trim();
-        return safe.Length > 0 ? safe : "environment";
-    }
+    /// <summary>The same safe name the workspace gives its own files.</summary>
+    public static string MakeFileName(string name) => WorkspaceStore.SafeFileName(name);
 
     [RelayCommand]
     private void ManageEnvironments() =>
