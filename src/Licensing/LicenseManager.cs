@@ -44,17 +44,17 @@ public sealed class LicenseManager(string dataDir)
                     : new(LicenseState.TrialExpired, "Trial ended", ExpiredDetail, false, null);
             }
 
-            // A stored key that can't even be read still gets an Info, so it can be removed.
-            var info = Parse(key)?.Info ?? new LicenseInfo("", "", null);
             try
             {
-                Verify(key);
+                var info = Verify(key);
                 string email = info.Email.Length > 0 ? $" ({info.Email})" : "";
                 return new(LicenseState.Licensed, "Licensed",
                     $"SytaZo is licensed to {info.LicensedTo}{email}. Thank you for your support!", true, info);
             }
             catch (LicenseException)
             {
+                // A stored key that can't even be read still gets an Info, so it can be removed.
+                var info = Parse(key)?.Info ?? new LicenseInfo("", "", null);
                 string whose = info.LicensedTo.Length > 0 ? $" for {info.LicensedTo}" : "";
                 return new(LicenseState.InvalidKey, "Licence key not valid",
                     $"The stored licence key{whose} is not valid for this version of SytaZo. "
