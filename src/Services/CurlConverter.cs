@@ -128,7 +128,13 @@ public static class CurlConverter
         // --- -G: data rides on the URL as a query string -----------------------
         if (getStyle && (dataParts.Count > 0 || urlParts.Count > 0))
         {
-            var query = string.Join("&", dataParts.Concat(urlParts));
+            // --data-urlencode values are encoded here, as curl does: the name before "=" is kept as
+            // typed, and a part with no name ("value" or "=value") is encoded whole.
+            var query = string.Join("&", dataParts.Concat(urlParts.Select(p =>
+            {
+                var eq = p.IndexOf('=');
+                return (eq > 0 ? p[..(eq + 1)] : "") + Uri.EscapeDataString(p[(eq + 1)..]);
+            })));
             // Appends with "&" when the URL already has a query, e.g. "x?a=1" plus "b=2" gives
             // "x?a=1&b=2".
             data.Url += (data.Url.Contains('?') ? "&" : "?") + query;

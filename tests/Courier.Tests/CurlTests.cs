@@ -34,6 +34,9 @@ public class CurlTests
 
         Assert.Equal(("POST", BodyData.UrlEncodedMode), (d.Method, d.Body.Mode));
         Assert.Equal([("a", "1"), ("b", "two words!")], d.Body.UrlEncoded.Select(p => (p.Key, p.Value)));
+
+        var get = CurlConverter.Parse("curl -G http://127.0.0.1/find?x=1 -d a=1 --data-urlencode 'q=a b&c' --data-urlencode =d/e");
+        Assert.Equal(("GET", "http://127.0.0.1/find?x=1&a=1&q=a%20b%26c&d%2Fe"), (get.Method, get.Url));
     }
 
     [Theory]
