@@ -209,7 +209,7 @@ public partial class MainViewModel : ObservableObject
     /// The auth a request really sends: its own, or for Inherit that of the first folder above it
     /// that isn't Inherit, named as the source. With nothing to inherit from there is no auth.
     /// </summary>
-    public static (AuthSettings, string?) EffectiveAuth(RequestNode? node, AuthSettings auth)
+    public static (AuthSettings Auth, string? Source) EffectiveAuth(RequestNode? node, AuthSettings auth)
     {
         if (auth.Type != AuthSettings.Inherit) return (auth, null);
         for (var folder = node?.Parent; folder != null; folder = folder.Parent)

@@ -215,10 +215,10 @@ public partial class RequestTabViewModel : ObservableObject
                 Name == "Untitled request" ? SuggestName() : Name);
             if (chosen is null) return false;
 
-            Courier.Models.RequestNode node = new() { Name = chosen.Value.Item1 };
-            chosen.Value.Item2.Add(node);
+            RequestNode node = new() { Name = chosen.Value.Name };
+            chosen.Value.Folder.Add(node);
             // Every folder up to the root is expanded so the new node can be seen in the tree.
-            for (Courier.Models.FolderNode? f = chosen.Value.Item2; f != null; f = f.Parent)
+            for (FolderNode? f = chosen.Value.Folder; f != null; f = f.Parent)
                 f.IsExpanded = true;
             SourceNode = node;
             Name = node.Name;
@@ -234,7 +234,7 @@ public partial class RequestTabViewModel : ObservableObject
 
     private string SuggestName()
     {
-        return System.Uri.TryCreate(Url, System.UriKind.Absolute, out System.Uri? u)
+        return Uri.TryCreate(Url, UriKind.Absolute, out Uri? u)
             && u.AbsolutePath.Length > 1
             ? $"{Method} {u.AbsolutePath}" : "New Request";
     }
@@ -354,16 +354,16 @@ public partial class RequestTabViewModel : ObservableObject
     /// (see <see cref="AuthSettings.IsSupported"/>), but the request sends no auth.</summary>
     private static string Unsupported(string type) =>
         $"This request uses \"{type}\" auth from Postman, which SytaZo can't send. "
-        + $"The settings are kept so they survive export, but no auth will be added.";
+        + "The settings are kept so they survive export, but no auth will be added.";
 
     // URL <-> Params syncing (Postman behaviour)
     // ------------------------------------------------------------
 
     /// <summary>Splits the query string out of the URL into (key,value),
     /// preserving order and duplicates.</summary>
-    private static List<(string, string)> ParseQuery(string url)
+    private static List<(string Key, string Value)> ParseQuery(string url)
     {
-        var list = new List<(string, string)>();
+        var list = new List<(string Key, string Value)>();
         // Everything after the first '?' is the query; a URL with no '?' yields an empty list, so
         // its params would all be removed.
         int q = url.IndexOf('?');
@@ -406,12 +406,12 @@ public partial class RequestTabViewModel : ObservableObject
         {
             if (i < current.Count)
             {
-                current[i].Key = fromUrl[i].Item1;
-                current[i].Value = fromUrl[i].Item2;
+                current[i].Key = fromUrl[i].Key;
+                current[i].Value = fromUrl[i].Value;
             }
             else
             {
-                Params.AddFilled(new KeyValueItem(fromUrl[i].Item1, fromUrl[i].Item2, true));
+                Params.AddFilled(new KeyValueItem(fromUrl[i].Key, fromUrl[i].Value, true));
             }
         }
         // Surplus enabled rows are removed: with two pairs in the URL and three enabled rows, the
@@ -504,7 +504,7 @@ public partial class RequestTabViewModel : ObservableObject
             return;
         }
         MessageBox.Show($"The body isn't valid {RawLanguage.ToUpperInvariant()},"
-            + $" so it can't be formatted.",
+            + " so it can't be formatted.",
             "Beautify", MessageBoxButton.OK, MessageBoxImage.Information);
     }
 
@@ -539,7 +539,7 @@ public partial class RequestTabViewModel : ObservableObject
         RequestData data = ToRequestData();
         // The auth that will actually be sent: one set to inherit is pulled
         // from the folders above.
-        AuthSettings auth = MainViewModel.EffectiveAuth(SourceNode, Auth).Item1;
+        AuthSettings auth = MainViewModel.EffectiveAuth(SourceNode, Auth).Auth;
         // Variables are resolved against the request's place in the tree, the same as when it is
         // sent.
         string command = CurlConverter.ToCurl(data, auth, _main.BuildResolver(SourceNode));
@@ -550,7 +550,7 @@ public partial class RequestTabViewModel : ObservableObject
             Clipboard.SetText(command);
             _main.StatusMessage = "cURL command copied to the clipboard.";
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             MessageBox.Show(ex.Message, "Copy failed");
         }
