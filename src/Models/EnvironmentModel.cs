@@ -22,7 +22,7 @@ public partial class EnvironmentModel : ObservableObject
 
     /// <summary>
     /// The known variables. The trailing blank row
-    /// <see cref="EnvironmentManager.PreparedForEditing"/> adds is not an entry
+    /// <see cref="EditableRowList{T}"/> adds is not an entry
     /// here — its empty name is dropped on save.
     /// </summary>
     public KeyValueList Variables { get; set; } = new();

@@ -319,7 +319,7 @@ public static class CurlConverter
     }
 
     /// <summary>Quotes a value for a POSIX shell.</summary>
-    private static string Q(string s) => "'" + s.Replace("'", "'\\''") + "'";
+    private static string Quote(string s) => "'" + s.Replace("'", "'\\''") + "'";
 
     // -------------------------------------------------------------------------
     // Building
@@ -328,7 +328,7 @@ public static class CurlConverter
     /// <summary>Builds the curl command for a request, with environment variables already filled in.</summary>
     public static string ToCurl(RequestData d, AuthSettings auth, VariableResolver vars)
     {
-        var L = new List<string>();              // argv; joined with shell line-continuations
+        var lines = new List<string>();          // argv; joined with shell line-continuations
         var url = vars.Resolve(d.Url);
 
         // A query-string API key is escaped and added to the URL, since curl has no separate
@@ -338,21 +338,21 @@ public static class CurlConverter
                  + Uri.EscapeDataString(vars.Resolve(auth.ApiKeyName)) + "="
                  + Uri.EscapeDataString(vars.Resolve(auth.ApiKeyValue));
 
-        L.Add("curl --location --request " + d.Method.ToUpperInvariant() + " " + Q(url));
+        lines.Add("curl --location --request " + d.Method.ToUpperInvariant() + " " + Quote(url));
 
         foreach (var h in d.Headers.Where(h => h.Enabled && !h.IsEmpty))
-            L.Add("--header " + Q(vars.Resolve(h.Key) + ": " + vars.Resolve(h.Value)));
+            lines.Add("--header " + Quote(vars.Resolve(h.Key) + ": " + vars.Resolve(h.Value)));
 
         switch (auth.Type)
         {
             case "bearer":
-                L.Add("--header " + Q("Authorization: Bearer " + vars.Resolve(auth.Token)));
+                lines.Add("--header " + Quote("Authorization: Bearer " + vars.Resolve(auth.Token)));
                 break;
             case "basic":
-                L.Add("--user " + Q(vars.Resolve(auth.Username) + ":" + vars.Resolve(auth.Password)));
+                lines.Add("--user " + Quote(vars.Resolve(auth.Username) + ":" + vars.Resolve(auth.Password)));
                 break;
             case "apikey" when auth.ApiKeyLocation == "header":
-                L.Add("--header " + Q(vars.Resolve(auth.ApiKeyName) + ": " + vars.Resolve(auth.ApiKeyValue)));
+                lines.Add("--header " + Quote(vars.Resolve(auth.ApiKeyName) + ": " + vars.Resolve(auth.ApiKeyValue)));
                 break;
         }
 
@@ -365,26 +365,26 @@ public static class CurlConverter
                 if (!d.Headers.Any(h => h.Enabled && h.Key.Equals("Content-Type", StringComparison.OrdinalIgnoreCase)))
                 {
                     var ct = b.Language switch { "json" => "application/json", "xml" => "application/xml", "html" => "text/html", "javascript" => "application/javascript", _ => "text/plain" };
-                    L.Add("--header " + Q("Content-Type: " + ct));
+                    lines.Add("--header " + Quote("Content-Type: " + ct));
                 }
-                L.Add("--data-raw " + Q(vars.Resolve(b.RawText)));
+                lines.Add("--data-raw " + Quote(vars.Resolve(b.RawText)));
                 break;
             case "urlencoded":
                 foreach (var p in b.UrlEncoded.Where(p => p.Enabled && !p.IsEmpty))
-                    L.Add("--data-urlencode " + Q(vars.Resolve(p.Key) + "=" + vars.Resolve(p.Value)));
+                    lines.Add("--data-urlencode " + Quote(vars.Resolve(p.Key) + "=" + vars.Resolve(p.Value)));
                 break;
             case "formdata":
                 foreach (var p in b.FormData.Where(p => p.Enabled && !p.IsEmpty))
-                    L.Add(p.IsFile
-                        ? "--form " + Q(vars.Resolve(p.Key) + "=@\"" + vars.Resolve(p.Value) + "\"")
-                        : "--form " + Q(vars.Resolve(p.Key) + "=\"" + vars.Resolve(p.Value) + "\""));
+                    lines.Add(p.IsFile
+                        ? "--form " + Quote(vars.Resolve(p.Key) + "=@\"" + vars.Resolve(p.Value) + "\"")
+                        : "--form " + Quote(vars.Resolve(p.Key) + "=\"" + vars.Resolve(p.Value) + "\""));
                 break;
             case "file":
-                L.Add("--data-binary " + Q("@" + vars.Resolve(b.FilePath)));
+                lines.Add("--data-binary " + Quote("@" + vars.Resolve(b.FilePath)));
                 break;
         }
         // Arguments are joined with " \" and a newline, giving one argument per line for a POSIX
         // shell.
-        return string.Join(" \\\n", L);
+        return string.Join(" \\\n", lines);
     }
 }

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using Courier.Models;
 using Courier.Services;
 
@@ -31,5 +32,5 @@ public sealed class ExecutionResult
     public bool Cancelled { get; init; }
 
     /// <summary>A failed assertion is as much a failure as a missing response.</summary>
-    public bool Failed => Response is null || System.Linq.Enumerable.Any(Tests, t => !t.Passed);
+    public bool Failed => Response is null || Tests.Any(t => !t.Passed);
 }
