@@ -69,7 +69,7 @@ public static class PostmanScripts
             if (hand.Any(l => !string.IsNullOrWhiteSpace(l))) usesTests = true;
 
             // The rules' serialised form sits on one line between the markers.
-            var marked = stored.FirstOrDefault(l => l.StartsWith(DataPrefix, System.StringComparison.Ordinal));
+            var marked = stored.FirstOrDefault(l => l.StartsWith(DataPrefix, StringComparison.Ordinal));
             if (marked is { })
             {
                 try
@@ -207,7 +207,7 @@ public static class PostmanScripts
                 // looks up a top-level property by that literal text instead of failing the
                 // export.
                 try { segs = JsonPath.Parse(property); }
-                catch (System.FormatException) { segs = [property]; }
+                catch (FormatException) { segs = [property]; }
                 // The segments are written as a JSON array literal, which is also valid
                 // JavaScript. For example, segments ["items","0","id"] become
                 // welbevioJson(["items","0","id"]).

@@ -106,7 +106,7 @@ public partial class ResponseViewModel : ObservableObject
                  : ct.Contains("xml") ? "xml"
                  : ct.Contains("javascript") ? "javascript"
                  : trimmed.StartsWith('{') || trimmed.StartsWith('[') ? "json"
-                 : trimmed.StartsWith("<!doctype html", System.StringComparison.OrdinalIgnoreCase) || trimmed.StartsWith("<html", System.StringComparison.OrdinalIgnoreCase) ? "html"
+                 : trimmed.StartsWith("<!doctype html", StringComparison.OrdinalIgnoreCase) || trimmed.StartsWith("<html", StringComparison.OrdinalIgnoreCase) ? "html"
                  : trimmed.StartsWith('<') ? "xml"
                  : "text";
 
@@ -128,7 +128,7 @@ public partial class ResponseViewModel : ObservableObject
     private static bool LooksBinary(byte[] body)
     {
         // Only the first 2000 bytes are scanned; an empty body counts as text.
-        var n = System.Math.Min(body.Length, 2000);
+        var n = Math.Min(body.Length, 2000);
         for (int i = 0; i < n; i++)
             if (body[i] == 0) return true;
         return false;
@@ -138,7 +138,7 @@ public partial class ResponseViewModel : ObservableObject
     private void CopyBody()
     {
         try { System.Windows.Clipboard.SetText(DisplayText); }
-        catch (System.Exception ex) { System.Windows.MessageBox.Show(ex.Message, "Copy failed"); }
+        catch (Exception ex) { System.Windows.MessageBox.Show(ex.Message, "Copy failed"); }
     }
 
     [RelayCommand]

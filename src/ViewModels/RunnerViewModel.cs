@@ -95,7 +95,7 @@ public partial class RunnerViewModel : ObservableObject
 
         // Rows still pending were never reached because of Stop or stop-on-failure.
         foreach (var r in Rows.Where(r => r.State == "Pending")) r.State = "Not run";
-        var summary = new System.Collections.Generic.List<string>
+        var summary = new List<string>
         {
             $"{sent} sent", $"{passed} checks passed"
         };
@@ -121,8 +121,8 @@ public partial class RunnerViewModel : ObservableObject
             foreach (var d in r.Details)
                 sb.AppendLine("     " + d.Text);
         }
-        try { System.Windows.Clipboard.SetText(sb.ToString()); }
-        catch (System.Exception ex) { System.Windows.MessageBox.Show(ex.Message, "Copy failed"); }
+        try { Clipboard.SetText(sb.ToString()); }
+        catch (Exception ex) { MessageBox.Show(ex.Message, "Copy failed"); }
     }
 
     [RelayCommand]

@@ -55,7 +55,7 @@ public partial class LicenseWindow : Window
             // already shows the new state behind it.
             KeyBox.Clear();
             ShowStatus();
-            System.Windows.MessageBox.Show(this, $"Thank you! SytaZo is now licensed to {info.LicensedTo}.",
+            MessageBox.Show(this, $"Thank you! SytaZo is now licensed to {info.LicensedTo}.",
                 "Licence activated", MessageBoxButton.OK, MessageBoxImage.Information);
         }
         catch (LicenseException ex)
