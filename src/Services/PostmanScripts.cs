@@ -53,20 +53,20 @@ public static class PostmanScripts
     /// <summary>The rules out of a stored item's `event` array -- and whether the item has
     /// anything of its own: a prerequest script, or a test script the user wrote rather
     /// than one of these. None means saving the rules there loses nothing.</summary>
-    public static (List<TestRule> Tests, List<ExtractRule> Extract, bool UsesTests) Read(JsonNode? events)
+    public static (List<TestRule> Tests, List<ExtractRule> Extract, bool HasScripts) Read(JsonNode? events)
     {
         var tests = new List<TestRule>();
         var extract = new List<ExtractRule>();
-        var usesTests = false;
+        var hasScripts = false;
 
         var prerequest = FindEvent(events, "prerequest");
         if (prerequest is not null && ExecLines(prerequest).Any(l => !string.IsNullOrWhiteSpace(l)))
-            usesTests = true;
+            hasScripts = true;
 
         if (FindEvent(events, "test") is { } test)
         {
             var (stored, hand) = Split(ExecLines(test));
-            if (hand.Any(l => !string.IsNullOrWhiteSpace(l))) usesTests = true;
+            if (hand.Any(l => !string.IsNullOrWhiteSpace(l))) hasScripts = true;
 
             // The rules' serialised form sits on one line between the markers.
             var marked = stored.FirstOrDefault(l => l.StartsWith(DataPrefix, StringComparison.Ordinal));
@@ -87,7 +87,7 @@ public static class PostmanScripts
             }
         }
 
-        return (tests, extract, usesTests);
+        return (tests, extract, hasScripts);
     }
 
     /// <summary>A test script's lines, set apart as the rules' own and the user's.</summary>

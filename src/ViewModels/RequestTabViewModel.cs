@@ -50,7 +50,7 @@ public partial class RequestTabViewModel : ObservableObject
     /// <summary>Whether this tab is bound to a saved request in the tree.</summary>
     public bool IsSaved => SourceNode != null;
 
-    /// <summary>Whether the saved request has tests/extracts.</summary>
+    /// <summary>Whether the saved request has Postman scripts of its own, which SytaZo does not run.</summary>
     public bool HasScripts => SourceNode?.HasScripts ?? false;
 
     /// <summary>Tooltip for the saved indicator: where the request is saved.</summary>
